@@ -1,5 +1,4 @@
-// Does the host program's part: fills the WMI stand-in, then calls PBEx with native buffers, UTF-16
-// strings and an array of string pointers.
+// Does the host program's part: fills the WMI stand-in, then calls PBEx with native buffers.
 using System;
 using System.Management;
 using System.Runtime.InteropServices;
@@ -33,7 +32,6 @@ class Program
 		new Thread(() => { Thread.Sleep(200); WmiRepository.Raise("Win32_ProcessStartTrace"); }).Start();
 		Console.WriteLine("WaitWMIEvent, raised while waiting: " + PBEx.WaitWMIEvent("SELECT * FROM Win32_ProcessStartTrace", 5000));
 		Console.WriteLine("WaitWMIEvent, none in 300 ms: " + PBEx.WaitWMIEvent("SELECT * FROM Win32_ProcessStopTrace", 300));
-		Query("SELECT FROM Win32_Process");
 	}
 
 	static void Query(string query)

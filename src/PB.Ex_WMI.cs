@@ -1,6 +1,7 @@
 using System;
 using System.Management;
 using System.Runtime.InteropServices;
+using System.Security;
 
 class PBEx
 {
@@ -124,23 +125,23 @@ class PBEx
 								for (int i = 0; i < stringArray.Length; i++)
 								{
 									string stringElem = stringArray[i];
-									result += "<" + prop.Name + ">" + stringElem + "</" + prop.Name + ">";
+									result += "<" + prop.Name + ">" + SecurityElement.Escape(stringElem) + "</" + prop.Name + ">";
 								}
 								break;
 							case CimType.DateTime:
-								DateTime[] datetimeArray = (DateTime[])prop.Value;
+								string[] datetimeArray = (string[])prop.Value;
 								for (int i = 0; i < datetimeArray.Length; i++)
 								{
-									DateTime datetimeElem = datetimeArray[i];
+									string datetimeElem = datetimeArray[i];
 									result += "<" + prop.Name + ">" + datetimeElem.ToString() + "</" + prop.Name + ">";
 								}
 								break;
 							case CimType.Reference:
-								short[] refArray = (short[])prop.Value;
+								string[] refArray = (string[])prop.Value;
 								for (int i = 0; i < refArray.Length; i++)
 								{
-									short chr = refArray[i];
-									result += "<" + prop.Name + ">" + chr.ToString() + "</" + prop.Name + ">";
+									string chr = refArray[i];
+									result += "<" + prop.Name + ">" + SecurityElement.Escape(chr.ToString()) + "</" + prop.Name + ">";
 								}
 								break;
 							case CimType.Char16:
@@ -148,7 +149,7 @@ class PBEx
 								for (int i = 0; i < chararray.Length; i++)
 								{
 									char chr = chararray[i];
-									result += "<" + prop.Name + ">" + chr.ToString() + "</" + prop.Name + ">";
+									result += "<" + prop.Name + ">" + SecurityElement.Escape(chr.ToString()) + "</" + prop.Name + ">";
 								}
 								break;
 							case CimType.Object:
@@ -156,7 +157,7 @@ class PBEx
 								for (int i = 0; i < objarray.Length; i++)
 								{
 									object obj = objarray[i];
-									result += "<" + prop.Name + ">" + obj?.ToString() + "</" + prop.Name + ">";
+									result += "<" + prop.Name + ">" + SecurityElement.Escape(obj?.ToString()) + "</" + prop.Name + ">";
 								}
 								break;
 						}
@@ -164,7 +165,7 @@ class PBEx
 					}
 					else
 					{
-						result += "<" + prop.Name + ">" + prop.Value?.ToString() + "</" + prop.Name + ">";
+						result += "<" + prop.Name + ">" + SecurityElement.Escape(prop.Value?.ToString()) + "</" + prop.Name + ">";
 					}
 				}
 				result += "</Result>";
@@ -244,6 +245,7 @@ class PBEx
 			}
 			catch (System.Exception)
 			{
+				watcher.Stop();
 				return -1;
 			}
 			watcher.Stop();

@@ -1,6 +1,5 @@
 // Stand-in for System.Management and the WMI service, which this machine lacks: the members PBEx calls,
-// answering from WmiRepository, the machine's part, to "SELECT *|Prop[, Prop] FROM Class [WHERE Prop =
-// value]", paths "Class.Key=value" or "Class" and event waits; names and values compare ignoring case.
+// answering from WmiRepository, the machine's part; names and values compare ignoring case.
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
@@ -20,13 +19,14 @@ namespace System.Management
 		static readonly System.Type[] types = { typeof(byte), typeof(sbyte), typeof(ushort), typeof(short), typeof(uint), typeof(int), typeof(ulong), typeof(long), typeof(float), typeof(double), typeof(bool), typeof(string), typeof(DateTime), typeof(char) };
 		public string Name;
 		public object Value;
+		internal CimType? Declared; // as the class declares it
 
 		public CimType Type
 		{
 			get
 			{
 				int index = Array.IndexOf(types, Value is Array ? Value.GetType().GetElementType() : Value?.GetType());
-				return index < 0 ? CimType.Object : (CimType)index;
+				return Declared ?? (index < 0 ? CimType.Object : (CimType)index);
 			}
 		}
 	}
@@ -78,13 +78,13 @@ namespace System.Management
 			}
 			if (bound == null)
 			{
-				throw new ArgumentException("Not found: " + path);
+				throw new ArgumentException();
 			}
 		}
 
 		public ManagementBaseObject GetMethodParameters(string method)
 		{
-			return WmiRepository.Methods.ContainsKey(ClassName + "." + method) ? new ManagementBaseObject() : throw new ArgumentException("No method " + method);
+			return WmiRepository.Methods.ContainsKey(ClassName + "." + method) ? new ManagementBaseObject() : throw new ArgumentException();
 		}
 
 		public ManagementBaseObject InvokeMethod(string method, ManagementBaseObject inParams, object options)
@@ -111,7 +111,7 @@ namespace System.Management
 			Match m = Regex.Match(query, @"^\s*SELECT\s+(\*|\w+(?:\s*,\s*\w+)*)\s+FROM\s+(\w+)(?:\s+WHERE\s+(\w+)\s*=\s*(.+?))?\s*$", RegexOptions.IgnoreCase);
 			if (!m.Success)
 			{
-				throw new ArgumentException("Invalid query: " + query);
+				throw new ArgumentException();
 			}
 			string[] selected = Regex.Split(m.Groups[1].Value, @"\s*,\s*");
 			List<ManagementObject> results = new List<ManagementObject>();
@@ -170,7 +170,7 @@ namespace System.Management
 					TimeSpan left = limited ? Options.Timeout - watch.Elapsed : Options.Timeout;
 					if (limited && left <= TimeSpan.Zero)
 					{
-						throw new TimeoutException("No " + eventClass + " event");
+						throw new TimeoutException();
 					}
 					Monitor.Wait(WmiRepository.Events, left);
 				}

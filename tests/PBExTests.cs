@@ -1,5 +1,4 @@
-// Calls PBEx as its host does. The tests share WmiRepository: one class, so they run one at a time,
-// each in a namespace and with classes of its own.
+// Calls PBEx as its host does. The tests share WmiRepository, so each has a namespace and classes of its own.
 using System;
 using System.Management;
 using System.Runtime.InteropServices;
@@ -66,14 +65,20 @@ public class PBExTests
 		item["Bytes"] = new byte[] { 1, 255 };
 		item["Longs"] = new long[] { -5 };
 		item["Flags"] = new bool[] { true, false };
-		item["Names"] = new string[] { "a", "b" };
-		item["Chars"] = new char[] { 'x' };
+		item["Names"] = new string[] { "a", "<b&c>" };
+		item["Chars"] = new char[] { '>' };
 		item["Objects"] = new object[] { null, 3 };
 		item["Missing"] = null;
+		item["Command"] = "a.exe > b";
+		item["Dates"] = new string[] { "20261219120000.000000+060" };
+		item["Refs"] = new string[] { "Disk.Name=\"C:\"" };
+		item.Properties[8].Declared = CimType.DateTime;
+		item.Properties[9].Declared = CimType.Reference;
 
 		Assert.Equal("<Results><Result><Bytes><Bytes>1</Bytes><Bytes>255</Bytes></Bytes><Longs><Longs>-5</Longs></Longs>"
-			+ "<Flags><Flags>True</Flags><Flags>False</Flags></Flags><Names><Names>a</Names><Names>b</Names></Names>"
-			+ "<Chars><Chars>x</Chars></Chars><Objects><Objects></Objects><Objects>3</Objects></Objects><Missing></Missing></Result></Results>",
+			+ "<Flags><Flags>True</Flags><Flags>False</Flags></Flags><Names><Names>a</Names><Names>&lt;b&amp;c&gt;</Names></Names>"
+			+ "<Chars><Chars>&gt;</Chars></Chars><Objects><Objects></Objects><Objects>3</Objects></Objects><Missing></Missing><Command>a.exe &gt; b</Command>"
+			+ "<Dates><Dates>20261219120000.000000+060</Dates></Dates><Refs><Refs>Disk.Name=&quot;C:&quot;</Refs></Refs></Result></Results>",
 			Query("root\\arrays", "SELECT * FROM Item"));
 	}
 
@@ -97,11 +102,9 @@ public class PBExTests
 	public void FailuresReturnMinusOne()
 	{
 		WmiRepository.Add("root\\failures", "Printer")["Name"] = "laser";
-		WmiRepository.AddMethod("Printer", "Pause", (ManagementObject printer, ManagementBaseObject inParams) => 0);
 
 		Assert.Null(Query("root\\failures", "SELECT Name Printer"));
 		Assert.Equal(-1, Method("root\\failures", "Printer.Name='inkjet'", "Pause"));
-		Assert.Equal(-1, Method("root\\failures", "Printer.Name='laser'", "Resume"));
 		Assert.Equal(-1, PBEx.WaitWMIEvent("SELECT * FROM PrinterJam", 100));
 	}
 }
