@@ -72,7 +72,7 @@ namespace System.Management
 			{
 				bound = WmiRepository.Of(scope, ClassName).Find(o => WmiRepository.Same(o[m.Groups[2].Value], m.Groups[3].Value));
 			}
-			else if (m.Success && (WmiRepository.Of(scope, ClassName).Count > 0 || WmiRepository.Methods.ContainsKey(ClassName)))
+			else if (m.Success)
 			{
 				bound = this;
 			}
@@ -197,7 +197,6 @@ namespace System.Management
 
 		public static void AddMethod(string className, string method, MethodBody body)
 		{
-			Methods[className] = null; // the class itself, for a path that names it bare
 			Methods[className + "." + method] = body;
 		}
 
