@@ -41,11 +41,11 @@ class PBEx
 								}
 								break;
 							case CimType.SInt8:
-								sbyte[] int8SbyteArray = (sbyte[])prop.Value;
-								for (int i = 0; i < int8SbyteArray.Length; i++)
+								sbyte[] int8Array = (sbyte[])prop.Value;
+								for (int i = 0; i < int8Array.Length; i++)
 								{
-									sbyte int8SbyteElem = int8SbyteArray[i];
-									result += "<" + prop.Name + ">" + int8SbyteElem.ToString() + "</" + prop.Name + ">";
+									sbyte int8Elem = int8Array[i];
+									result += "<" + prop.Name + ">" + int8Elem.ToString() + "</" + prop.Name + ">";
 								}
 								break;
 							case CimType.UInt16:
@@ -140,8 +140,8 @@ class PBEx
 								string[] refArray = (string[])prop.Value;
 								for (int i = 0; i < refArray.Length; i++)
 								{
-									string chr = refArray[i];
-									result += "<" + prop.Name + ">" + SecurityElement.Escape(chr.ToString()) + "</" + prop.Name + ">";
+									string refElem = refArray[i];
+									result += "<" + prop.Name + ">" + SecurityElement.Escape(refElem.ToString()) + "</" + prop.Name + ">";
 								}
 								break;
 							case CimType.Char16:
@@ -185,7 +185,7 @@ class PBEx
 	[return: MarshalAs(UnmanagedType.I4)]
 	public static Int32 ExecuteWMIMethod(
 		[In, MarshalAs(UnmanagedType.LPWStr)] String Namespace,
-		[In, MarshalAs(UnmanagedType.LPWStr)] String Query,
+		[In, MarshalAs(UnmanagedType.LPWStr)] String ObjectPath,
 		[In, MarshalAs(UnmanagedType.LPWStr)] String Method,
 		[In] IntPtr ParameterArray,
 		[In, MarshalAs(UnmanagedType.I4)] Int32 ParameterArraySize
@@ -193,8 +193,8 @@ class PBEx
 	{
 		try
 		{
-			ManagementObject mgmtObj = new ManagementObject(Namespace, Query, null);
-			ManagementBaseObject inhandle = mgmtObj.GetMethodParameters(Method);
+			ManagementObject mgmtObj = new ManagementObject(Namespace, ObjectPath, null);
+			ManagementBaseObject inParams = mgmtObj.GetMethodParameters(Method);
 			int nameEnd = -1;
 			string param = "";
 			string paramName = "";
@@ -212,11 +212,11 @@ class PBEx
 				{
 					paramName = param.Substring(0, nameEnd);
 					paramValue = param.Substring(nameEnd + 1);
-					inhandle[paramName] = paramValue;
+					inParams[paramName] = paramValue;
 				}
 				ParameterArray = new IntPtr((ParameterArray.ToInt64() + IntPtr.Size));
 			}
-			ManagementBaseObject outParams = mgmtObj.InvokeMethod(Method, inhandle, null);
+			ManagementBaseObject outParams = mgmtObj.InvokeMethod(Method, inParams, null);
 			return Int32.Parse(outParams["ReturnValue"].ToString());
 		}
 		catch (System.Exception)
