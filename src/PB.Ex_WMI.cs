@@ -29,8 +29,7 @@ class PBEx
 					if (prop.Value is Array)
 					{
 						result += "<" + prop.Name + ">";
-						CimType propType = prop.Type;
-						switch (propType)
+						switch (prop.Type)
 						{
 							case CimType.UInt8:
 								byte[] uint8Array = (byte[])prop.Value;
